@@ -5,6 +5,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.UI;
 using Eto.Forms;
+using Command = Rhino.Commands.Command;
 
 namespace AssetLibrary.Commands;
 

@@ -19,6 +19,9 @@ public class PolyHavenSource : LocalIndexSource
 
     public override string Name => "Poly Haven";
 
+    /// <summary>Texture resolution tiers, smallest first.</summary>
+    public static readonly string[] Resolutions = { "1k", "2k", "4k", "8k", "16k" };
+
     protected override async Task<List<Asset>> LoadIndexAsync(CancellationToken ct)
     {
         var all = await Http.GetJsonAsync($"{Api}/assets?t=models", ct).ConfigureAwait(false);
@@ -76,7 +79,7 @@ public class PolyHavenSource : LocalIndexSource
         if (gltf.ValueKind != System.Text.Json.JsonValueKind.Object) throw new UserMessageException(asset.Name + " has no glTF download.");
 
         // Largest offered tier at or below the chosen resolution; the smallest offered when none.
-        var order = new[] { "1k", "2k", "4k", "8k", "16k" };
+        var order = Resolutions;
         var want = Array.IndexOf(order, AssetLibraryPlugIn.Instance.PolyHavenResolution);
         var offered = gltf.EnumerateObject().Select(p => p.Name).Where(r => Array.IndexOf(order, r) >= 0)
                           .OrderBy(r => Array.IndexOf(order, r)).ToList();

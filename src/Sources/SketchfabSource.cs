@@ -38,7 +38,7 @@ public class SketchfabSource : IAssetSource
         // failed request never carry an earlier query's next page.
         _next = null;
         _path = path;
-        if (!Categories.OnlineFilter(path).Ok)
+        if (!Categories.OnlineFilter(path).Include)
             return Task.FromResult(new List<Asset>());
         return Fetch(SearchUrl(query, path, 24), ct);
     }
@@ -64,7 +64,7 @@ public class SketchfabSource : IAssetSource
         if (parent.Sub != null)
             return Task.FromResult(list);
         var kids = parent.IsRoot
-            ? Categories.All.Select(c => (new CategoryPath(c.Name), c.Name))
+            ? Categories.All.Select(c => (new CategoryPath(c.Name, null), c.Name))
             : Categories.Find(parent.Category)?.Subs
                 .Select(s => (new CategoryPath(parent.Category, s.Name), s.Name))
               ?? Enumerable.Empty<(CategoryPath, string)>();

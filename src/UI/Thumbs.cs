@@ -88,7 +88,7 @@ internal static class Thumbs
             return await File.ReadAllBytesAsync(file).ConfigureAwait(false);
         }
 
-        byte[] raw = await Http.GetBytesAsync(a.ThumbUrl).ConfigureAwait(false);
+        byte[] raw = await Http.GetBytesAsync(a.ThumbUrl, CancellationToken.None).ConfigureAwait(false);
         byte[]? png = Shrink(raw);
         Directory.CreateDirectory(Dir);
         await File.WriteAllBytesAsync(file, png).ConfigureAwait(false);

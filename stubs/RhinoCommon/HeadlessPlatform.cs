@@ -1,0 +1,99 @@
+// Stand-in for a real Eto UI platform (the host's Windows or Mac one): every Eto handler interface
+// is served by a proxy that keeps the last value set for each property and returns it. Real
+// behaviour only where the plug-in depends on it: the application's invoke queue and UI timers,
+// both run by the host's idle loop (Host.Pump).
+using System.Collections.Concurrent;
+using System.Reflection;
+using Eto;
+using Eto.Forms;
+
+namespace Rhino.Runtime;
+
+public class HeadlessPlatform : Platform
+{
+    static readonly ConcurrentQueue<Action> _queue = new();
+    static readonly List<HandlerProxy> _timers = new();
+    static int _uiThread;
+
+    public override string ID => "Headless";
+    public override bool IsDesktop => true;
+
+    public HeadlessPlatform()
+    {
+        _uiThread = Environment.CurrentManagedThreadId;
+        foreach (var t in typeof(Widget).Assembly.GetExportedTypes())
+            if (t.IsInterface && t.Name.EndsWith("Handler") && !t.IsGenericTypeDefinition)
+            {
+                var type = t;
+                Add(type, () => HandlerProxy.For(type));
+            }
+    }
+
+    /// <summary>Runs the timers that are due and everything queued by AsyncInvoke and Invoke.</summary>
+    internal static void RunDue()
+    {
+        foreach (var timer in _timers.ToList())
+            if (timer.Get<bool>("Started") && DateTime.Now >= timer.Get<DateTime>("Due"))
+            {
+                timer.Values["Due"] = DateTime.Now.AddSeconds(timer.Get<double>("Interval"));
+                var widget = (UITimer)timer.Get<Widget>("Widget");
+                ((UITimer.ICallback)((ICallbackSource)widget).Callback).OnElapsed(widget, EventArgs.Empty);
+            }
+        while (_queue.TryDequeue(out var action)) action();
+    }
+
+    /// <summary>The behaviour of the handlers that the plug-in depends on, by interface and member.</summary>
+    internal static bool Special(HandlerProxy h, MethodInfo m, object[] args, out object result)
+    {
+        result = null;
+        switch (h.Interface.FullName, m.Name)
+        {
+            case ("Eto.Forms.Application+IHandler", "AsyncInvoke"):
+                _queue.Enqueue((Action)args[0]);
+                return true;
+            case ("Eto.Forms.Application+IHandler", "Invoke"):
+                var action = (Action)args[0];
+                if (Environment.CurrentManagedThreadId == _uiThread) { action(); return true; }
+                using (var done = new ManualResetEventSlim())
+                {
+                    _queue.Enqueue(() => { try { action(); } finally { done.Set(); } });
+                    done.Wait();
+                }
+                return true;
+            case ("Eto.Forms.UITimer+IHandler", "Start"):
+                h.Values["Started"] = true;
+                h.Values["Due"] = DateTime.Now.AddSeconds(h.Get<double>("Interval"));
+                lock (_timers) if (!_timers.Contains(h)) _timers.Add(h);
+                return true;
+            case ("Eto.Forms.UITimer+IHandler", "Stop"):
+                h.Values["Started"] = false;
+                return true;
+        }
+        return false;
+    }
+}
+
+/// <summary>Serves one Eto handler interface: keeps each property's last value.</summary>
+public class HandlerProxy : DispatchProxy
+{
+    internal Type Interface;
+    internal readonly Dictionary<string, object> Values = new();
+
+    internal static object For(Type type)
+    {
+        var proxy = DispatchProxy.Create(type, typeof(HandlerProxy));
+        ((HandlerProxy)proxy).Interface = type;
+        return proxy;
+    }
+
+    internal T Get<T>(string name) => Values.TryGetValue(name, out var v) && v is T t ? t : default;
+
+    protected override object Invoke(MethodInfo m, object[] args)
+    {
+        if (HeadlessPlatform.Special(this, m, args, out var result)) return result;
+        var n = m.Name;
+        if (n.StartsWith("get_") && args.Length == 0 && Values.TryGetValue(n[4..], out var v)) return v;
+        if (n.StartsWith("set_") && args.Length == 1) { Values[n[4..]] = args[0]; return null; }
+        return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
+    }
+}
