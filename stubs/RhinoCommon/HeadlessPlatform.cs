@@ -92,6 +92,21 @@ public class HandlerProxy : DispatchProxy
     {
         if (HeadlessPlatform.Special(this, m, args, out var result)) return result;
         var n = m.Name;
+        // A control's Width, Height and Bounds are views of its Location and Size.
+        var size = Get<Eto.Drawing.Size>("Size");
+        switch (n)
+        {
+            case "get_Width": return size.Width;
+            case "get_Height": return size.Height;
+            case "set_Width": Values["Size"] = new Eto.Drawing.Size((int)args[0], size.Height); return null;
+            case "set_Height": Values["Size"] = new Eto.Drawing.Size(size.Width, (int)args[0]); return null;
+            case "get_Bounds": return new Eto.Drawing.Rectangle(Get<Eto.Drawing.Point>("Location"), size);
+            case "set_Bounds":
+                var r = (Eto.Drawing.Rectangle)args[0];
+                Values["Location"] = r.Location;
+                Values["Size"] = r.Size;
+                return null;
+        }
         if (n.StartsWith("get_") && args.Length == 0 && Values.TryGetValue(n[4..], out var v)) return v;
         if (n.StartsWith("set_") && args.Length == 1) { Values[n[4..]] = args[0]; return null; }
         return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;

@@ -1,0 +1,49 @@
+using Rhino.Runtime;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AssetLibrary.Tests;
+
+/// <summary>The plug-in loaded once into the stand-in host, as the example program does, with its
+/// settings, cache and host state in a temporary home.</summary>
+public sealed class HostFixture
+{
+    static readonly StringWriter _output = new();
+    public readonly string Home = Directory.CreateTempSubdirectory("assetlib-").FullName;
+
+    public HostFixture()
+    {
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("RHINO_STANDIN_HOME", Path.Combine(Home, "host"));
+        Host.Out = TextWriter.Synchronized(_output);
+        _ = new Eto.Forms.Application(new HeadlessPlatform());
+        Host.LoadPlugIn(typeof(AssetLibraryPlugIn).Assembly);
+        Host.Pump();
+    }
+
+    public string Output => _output.ToString();
+
+    /// <summary>Types the lines on the host's command line; returns what they printed.</summary>
+    public string Run(params string[] lines)
+    {
+        int from = _output.GetStringBuilder().Length;
+        foreach (var line in lines)
+        {
+            Host.Execute(line, true);
+            Host.Pump();
+        }
+        return _output.ToString()[from..];
+    }
+
+    /// <summary>Runs the idle loop until the condition holds (at most 20 s).</summary>
+    public static void PumpUntil(Func<bool> done)
+    {
+        var until = DateTime.Now.AddSeconds(20);
+        while (!done() && DateTime.Now < until) { Host.Pump(); Thread.Sleep(10); }
+        Assert.True(done(), "timed out");
+    }
+}
+
+[CollectionDefinition("host")]
+public class HostCollection : ICollectionFixture<HostFixture> { }

@@ -1,0 +1,43 @@
+using System.Diagnostics;
+
+namespace AssetLibrary.Tests;
+
+/// <summary>Starts the example host program as ./start does, in its own home, and types lines into it.</summary>
+public sealed class Started
+{
+    public static readonly string Root = FindRoot();
+    public readonly string Home = Directory.CreateTempSubdirectory("assetlib-run-").FullName;
+    public string HostHome => Path.Combine(Home, "host");
+    public static string Rui => Path.Combine(Root, "example", "bin", Configuration, "net10.0", "AssetLibrary.rui");
+    static string Configuration => new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent!.Name;
+
+    static string FindRoot()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d.FullName, "AssetLibrary.sln"))) d = d.Parent!;
+        return d.FullName;
+    }
+
+    /// <summary>One start of the program: the lines typed, then Exit; returns all it printed.</summary>
+    public string Run(params string[] lines) => Run(new Dictionary<string, string?>(), lines);
+
+    public string Run(Dictionary<string, string?> env, params string[] lines)
+    {
+        var psi = new ProcessStartInfo("dotnet", Path.Combine(Root, "example", "bin", Configuration, "net10.0", "Example.dll"))
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        psi.Environment["HOME"] = Home;
+        psi.Environment["RHINO_STANDIN_HOME"] = HostHome;
+        psi.Environment["XDG_DATA_HOME"] = null;
+        psi.Environment["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+        foreach (var (k, v) in env) psi.Environment[k] = v;
+        using var p = Process.Start(psi)!;
+        var stderr = p.StandardError.ReadToEndAsync();
+        var stdout = p.StandardOutput.ReadToEndAsync();
+        foreach (var line in lines.Append("Exit")) p.StandardInput.WriteLine(line);
+        p.StandardInput.Close();
+        Assert.True(p.WaitForExit(120_000), "the program did not exit");
+        return stdout.Result + stderr.Result;
+    }
+}
