@@ -1,7 +1,9 @@
 // Stand-in for a real Eto UI platform (the host's Windows or Mac one): every Eto handler interface
 // is served by a proxy that keeps the last value set for each property and returns it. Real
 // behaviour only where the plug-in depends on it: the application's invoke queue and UI timers,
-// both run by the host's idle loop (Host.Pump).
+// both run by the host's idle loop (Host.Pump); text change events; modal dialogs, message boxes
+// and context menus on the command line (Input.cs); one 1920x1080 screen; and painting, through
+// System.Drawing (Drawing.cs).
 using System.Collections.Concurrent;
 using System.Reflection;
 using Eto;
@@ -29,6 +31,11 @@ public class HeadlessPlatform : Platform
             }
     }
 
+    static Screen _screen;
+    static Screen TheScreen => _screen ??= new Screen((Screen.IHandler)HandlerProxy.For(typeof(Screen.IHandler), new() { ["Bounds"] = new Eto.Drawing.RectangleF(0, 0, 1920, 1080) }));
+
+    internal static T Callback<T>(Widget w) => (T)((ICallbackSource)w).Callback;
+
     /// <summary>Runs the timers that are due and everything queued by AsyncInvoke and Invoke.</summary>
     internal static void RunDue()
     {
@@ -37,7 +44,7 @@ public class HeadlessPlatform : Platform
             {
                 timer.Values["Due"] = DateTime.Now.AddSeconds(timer.Get<double>("Interval"));
                 var widget = (UITimer)timer.Get<Widget>("Widget");
-                ((UITimer.ICallback)((ICallbackSource)widget).Callback).OnElapsed(widget, EventArgs.Empty);
+                Callback<UITimer.ICallback>(widget).OnElapsed(widget, EventArgs.Empty);
             }
         while (_queue.TryDequeue(out var action)) action();
     }
@@ -68,8 +75,31 @@ public class HeadlessPlatform : Platform
             case ("Eto.Forms.UITimer+IHandler", "Stop"):
                 h.Values["Started"] = false;
                 return true;
+            case ("Eto.Forms.Screen+IScreensHandler", "get_Screens"):
+                result = new[] { TheScreen };
+                return true;
+            case ("Eto.Forms.Screen+IScreensHandler", "get_PrimaryScreen"):
+                result = TheScreen;
+                return true;
+            case ("Eto.Forms.MessageBox+IHandler", "ShowDialog"):
+                result = Host.AskMessage(h.Get<string>("Caption"), h.Get<string>("Text"), h.Get<MessageBoxButtons>("Buttons"));
+                return true;
+            case ("Eto.Forms.ContextMenu+IHandler", "Show"):
+                Host.ShowMenu(h.Get<ContextMenu>("Widget"));
+                return true;
+            case ("Eto.Forms.Dialog+IHandler", "ShowModal"):
+                Host.RunModal(h.Get<Dialog>("Widget"));
+                return true;
+            case (_, "Close") when h.Get<Widget>("Widget") is Window:
+                h.Values["Closed"] = true;
+                return true;
+            case (_, "set_Text") when h.Get<Widget>("Widget") is TextControl tc:
+                var changed = h.Get<string>("Text") != (string)args[0];
+                h.Values["Text"] = args[0];
+                if (changed) Callback<TextControl.ICallback>(tc).OnTextChanged(tc, EventArgs.Empty);
+                return true;
         }
-        return false;
+        return Drawing.Special(h, m, args, out result);
     }
 }
 
@@ -79,10 +109,11 @@ public class HandlerProxy : DispatchProxy
     internal Type Interface;
     internal readonly Dictionary<string, object> Values = new();
 
-    internal static object For(Type type)
+    internal static object For(Type type, Dictionary<string, object> values = null)
     {
-        var proxy = DispatchProxy.Create(type, typeof(HandlerProxy));
-        ((HandlerProxy)proxy).Interface = type;
+        var proxy = (HandlerProxy)DispatchProxy.Create(type, typeof(HandlerProxy));
+        proxy.Interface = type;
+        foreach (var (k, v) in values ?? new()) proxy.Values[k] = v;
         return proxy;
     }
 
@@ -108,6 +139,7 @@ public class HandlerProxy : DispatchProxy
                 return null;
         }
         if (n.StartsWith("get_") && args.Length == 0 && Values.TryGetValue(n[4..], out var v)) return v;
+        if (n is "get_Visible" or "get_Enabled") return true;   // controls start shown and enabled
         if (n.StartsWith("set_") && args.Length == 1) { Values[n[4..]] = args[0]; return null; }
         return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
     }

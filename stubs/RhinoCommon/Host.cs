@@ -71,9 +71,10 @@ public static partial class Host
             .Concat(_shownToolbars.Select(n => "toolbar-shown " + n)));
     }
 
-    /// <summary>One pass of the idle loop: due timers, queued invokes, then Idle.</summary>
+    /// <summary>One pass of the idle loop: the user's next move of a drag, due timers, queued invokes, then Idle.</summary>
     public static void Pump()
     {
+        if (_dragSteps.TryDequeue(out var step)) step();
         HeadlessPlatform.RunDue();
         RhinoApp.RaiseIdle();
         HeadlessPlatform.RunDue();
@@ -82,17 +83,33 @@ public static partial class Host
     /// <summary>Reads commands until Exit or the end of the input.</summary>
     public static void RunCommandLine(TextReader input)
     {
+        _in = input;
         Pump();
         _exit = false;
-        while (!_exit)
-        {
-            Out.Write("Command: ");
-            var line = input.ReadLine();
-            if (line == null) { Out.WriteLine(); break; }
-            if (Console.IsInputRedirected) Out.WriteLine(line);
-            Execute(line, true);
-            Pump();
-        }
+        while (!_exit && ReadAndRun()) { }
+    }
+
+    static TextReader _in;
+
+    /// <summary>The next line the user types, shown after the prompt when it does not come from a
+    /// terminal; the idle loop keeps running while the user has not typed it yet.</summary>
+    static string ReadLine(string prompt)
+    {
+        Out.Write(prompt);
+        var read = Task.Run(() => _in?.ReadLine());
+        while (!read.Wait(10)) Pump();
+        var line = read.Result;
+        Out.WriteLine(line != null && (_in != Console.In || Console.IsInputRedirected) ? line : "");
+        return line;
+    }
+
+    static bool ReadAndRun()
+    {
+        var line = ReadLine("Command: ");
+        if (line == null) return false;
+        Execute(line, true);
+        Pump();
+        return true;
     }
 
     static string[] Words(string line)
