@@ -22,9 +22,23 @@ internal static class Http
     {
         // One instance for the plugin's life, so connections are pooled instead of a new socket
         // per request.
-        var hc = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
+        var services = Environment.GetEnvironmentVariable("ASSET_LIBRARY_SERVICES");
+        var hc = new HttpClient(string.IsNullOrEmpty(services) ? new HttpClientHandler() : new ToServices(services))
+            { Timeout = TimeSpan.FromMinutes(30) };
         hc.DefaultRequestHeaders.UserAgent.ParseAdd("RhinoAssetLibrary/0.1 (+contact@assetlib.example)");
         return hc;
+    }
+
+    /// <summary>Sends https://HOST/PATH?QUERY to BASE/HOST/PATH?QUERY, for the services named by
+    /// ASSET_LIBRARY_SERVICES (e.g. http://127.0.0.1:5123).</summary>
+    private sealed class ToServices(string services) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var u = request.RequestUri!;
+            request.RequestUri = new Uri(services.TrimEnd('/') + "/" + u.Host + u.PathAndQuery);
+            return base.SendAsync(request, ct);
+        }
     }
 
     /// <summary>One whole JSON entity. The response is disposed on every path, and the bytes are

@@ -47,7 +47,17 @@ public class HeadlessPlatform : Platform
                 Callback<UITimer.ICallback>(widget).OnElapsed(widget, EventArgs.Empty);
             }
         while (_queue.TryDequeue(out var action)) action();
+        foreach (var d in _invalid.ToList())
+        {
+            _invalid.Remove(d);
+            if (d.Width <= 0 || d.Height <= 0) continue;
+            using var bitmap = new Eto.Drawing.Bitmap(d.Width, d.Height, Eto.Drawing.PixelFormat.Format32bppRgba);
+            Host.Paint(d, bitmap);
+        }
     }
+
+    /// <summary>Drawables invalidated since the last pass; repainted off screen as a platform would.</summary>
+    static readonly HashSet<Drawable> _invalid = new();
 
     /// <summary>The behaviour of the handlers that the plug-in depends on, by interface and member.</summary>
     internal static bool Special(HandlerProxy h, MethodInfo m, object[] args, out object result)
@@ -89,6 +99,9 @@ public class HeadlessPlatform : Platform
                 return true;
             case ("Eto.Forms.Dialog+IHandler", "ShowModal"):
                 Host.RunModal(h.Get<Dialog>("Widget"));
+                return true;
+            case (_, "Invalidate") when h.Get<Widget>("Widget") is Drawable d:
+                if (Environment.CurrentManagedThreadId == _uiThread) _invalid.Add(d);
                 return true;
             case (_, "Close") when h.Get<Widget>("Widget") is Window:
                 h.Values["Closed"] = true;

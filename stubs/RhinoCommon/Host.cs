@@ -42,6 +42,9 @@ public static partial class Host
     {
         foreach (var (h, p, r) in new[] { (MainWindowHandle, (nint)0, MainWindowRect), (TopViewHandle, MainWindowHandle, TopViewRect), (PerspectiveViewHandle, MainWindowHandle, PerspectiveViewRect) })
             StandInSetWindow(h, p, r.Left, r.Top, r.Right, r.Bottom);
+        // The per-user data folder a Windows host always has (.NET reports it only once it exists).
+        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } data ? data
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share"));
         RhinoDoc.CreateHeadless();
         LoadState();
         var plugin = (PlugIn)Activator.CreateInstance(assembly.GetTypes().First(t => t.IsSubclassOf(typeof(PlugIn)) && !t.IsAbstract));

@@ -86,12 +86,7 @@ public static partial class Host
         {
             if (d.Width <= 0 || d.Height <= 0) continue;
             using var bitmap = new Bitmap(d.Width, d.Height, PixelFormat.Format32bppRgba);
-            using (var g = new Graphics(bitmap))
-            {
-                Callback<Drawable.ICallback>(d).OnPaint(d, new PaintEventArgs(g, new RectangleF(0, 0, d.Width, d.Height)));
-                g.Flush();
-                texts.AddRange(Drawing.Texts(g).Select(t => (d, t.Text, t.X, t.Y)));
-            }
+            texts.AddRange(Paint(d, bitmap).Select(t => (d, t.Text, t.X, t.Y)));
             if (png == null) continue;
             var file = Path.GetFullPath(n++ == 0 ? png : Path.ChangeExtension(png, null) + "-" + n + ".png");
             bitmap.Save(file, ImageFormat.Png);
@@ -99,6 +94,15 @@ public static partial class Host
             foreach (var t in texts.Where(t => t.Item1 == d)) Out.WriteLine($"    \"{t.Item2}\" at ({t.Item3:0},{t.Item4:0})");
         }
         return texts;
+    }
+
+    /// <summary>Paints the drawable into the bitmap as the platform would; the texts it drew.</summary>
+    internal static List<(string Text, float X, float Y)> Paint(Drawable d, Bitmap bitmap)
+    {
+        using var g = new Graphics(bitmap);
+        Callback<Drawable.ICallback>(d).OnPaint(d, new PaintEventArgs(g, new RectangleF(0, 0, d.Width, d.Height)));
+        g.Flush();
+        return Drawing.Texts(g);
     }
 
     static (Drawable Drawable, PointF At)? FindTile(string text)
@@ -208,8 +212,9 @@ public static partial class Host
             case "select":
                 if (args.Length < 2 || !int.TryParse(args[0], out var n) || controls.OfType<DropDown>().ElementAtOrDefault(n - 1) is not { } dd)
                     return Fail("Select N ITEM: there is no such drop-down.");
-                var index = dd.DataStore.Select(o => o.ToString()).ToList().FindIndex(o => string.Equals(o, args[1], StringComparison.OrdinalIgnoreCase));
-                if (index < 0) return Fail($"The drop-down has no item \"{args[1]}\".");
+                var name = string.Join(" ", args.Skip(1));
+                var index = dd.DataStore.Select(o => o.ToString()).ToList().FindIndex(o => string.Equals(o, name, StringComparison.OrdinalIgnoreCase));
+                if (index < 0) return Fail($"The drop-down has no item \"{name}\".");
                 dd.SelectedIndex = index;
                 Callback<ListControl.ICallback>(dd).OnSelectedIndexChanged(dd, EventArgs.Empty);
                 return true;

@@ -16,6 +16,7 @@ public sealed class HostFixture
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("RHINO_STANDIN_HOME", Path.Combine(Home, "host"));
+        Environment.SetEnvironmentVariable("ASSET_LIBRARY_SERVICES", "http://127.0.0.1:9");   // services stopped
         Host.Out = TextWriter.Synchronized(_output);
         _ = new Eto.Forms.Application(new HeadlessPlatform());
         Host.LoadPlugIn(typeof(AssetLibraryPlugIn).Assembly);
@@ -28,11 +29,7 @@ public sealed class HostFixture
     public string Run(params string[] lines)
     {
         int from = _output.GetStringBuilder().Length;
-        foreach (var line in lines)
-        {
-            Host.Execute(line, true);
-            Host.Pump();
-        }
+        Host.RunCommandLine(new StringReader(string.Join("\n", lines)));
         return _output.ToString()[from..];
     }
 

@@ -30,6 +30,7 @@ public sealed class Started
         psi.Environment["HOME"] = Home;
         psi.Environment["RHINO_STANDIN_HOME"] = HostHome;
         psi.Environment["XDG_DATA_HOME"] = null;
+        psi.Environment["ASSET_LIBRARY_SERVICES"] = "http://127.0.0.1:9";   // services stopped, unless env says
         psi.Environment["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
         foreach (var (k, v) in env) psi.Environment[k] = v;
         using var p = Process.Start(psi)!;
