@@ -23,4 +23,20 @@ public class StartTests
         Assert.NotEqual(written, File.GetLastWriteTimeUtc(Started.Rui));
         Assert.DoesNotContain("older", File.ReadAllText(settings));
     }
+
+    [Fact]
+    public void Next_start_remembers_the_source_redocks_the_panel_and_answers_downloads_from_disk()
+    {
+        var run = new Started();
+        var first = run.Run("AssetLibrary", "Select 1 Internal", "Wait 0.5", "Click People", "Wait 0.5", "Drag \"Family\" Top 200 200", "Wait 0.5");
+        Assert.Contains("added block \"Family (Internal)\"", first);
+
+        var second = run.Run("AssetLibrary", "Wait 0.5", "Screen", "Click People", "Wait 0.5", "RightClick Family", "Click \"Show downloaded files\"", "Wait 0.3");
+        Assert.Contains("Panel \"Asset Library\" floating, 260 px wide.", second);
+        Assert.Contains("Panel \"Asset Library\" docked beside Properties and Layers.", second);
+        Assert.Contains("drop-down: All sources, [Internal]", second);
+        Assert.Contains("Menu: Show in Explorer | Show downloaded files", second);
+        Assert.Contains("[explorer.exe] show /select,", second);
+        Assert.Contains("family.3dm", second);
+    }
 }

@@ -54,12 +54,70 @@ public class UiJobsTests(HostFixture host)
         var png = Path.Combine(host.Home, "tiles.png");
         Internal("Click People", "Wait 0.3", "Click Figurines", "Wait 1");
         var shown = host.Run($"Screen {png}", "Hover \"Woman Sitting\"", "RightClick \"Woman Sitting\"", "Click \"Download now\"", "Wait 0.5",
-            "RightClick \"Woman Sitting\"", "Click \"Show downloaded files\"", "Key Escape");
+            "RightClick \"Woman Sitting\"", "Key Escape");
         using (var bmp = new Bitmap(png))   // Man Standing's rendered figure in the middle of the first tile
             Assert.Contains(Enumerable.Range(60, 20).Select(x => bmp.GetPixel(x, 70)), c => c.R - c.B >= 4);   // warm grey, not the tile
         Assert.Contains("Tooltip: Woman Sitting\nAsset Library · CC0 · Internal\nBuilt-in figurine\nDrag into a viewport to place it.", shown);
         Assert.Contains("Menu: Show in Explorer | Download now", shown);
         Assert.Contains("Menu: Show in Explorer | Show downloaded files", shown);
-        Assert.Contains("woman-sitting.3dm", shown);   // handed to the shell
+    }
+}
+
+[Collection("host")]
+public class SettingsAndDragTests(HostFixture host)
+{
+    string Settings => File.ReadAllText(Directory.GetFiles(Path.Combine(host.Home, "host"), "*.settings").Single());
+
+    [Fact]
+    public void Settings_dialog_saves_on_OK_keeps_on_Cancel_and_manages_the_cache()
+    {
+        var ok = host.Run("AssetLibrary", "AssetLibrarySettings", "Fill 1 my-token", "Fill 2 my-key", "Select 1 4k",
+            "Click \"Fix the size of Sketchfab / Poly Pizza models that are far off (e.g. a 40 m chair)\"", "Click OK");
+        Assert.Contains("Dialog \"Asset Library Settings\" open.", ok);
+        Assert.Contains("AssetLibrarySettings: Success", ok);
+        foreach (var saved in new[] { "SketchfabToken=my-token", "PolyPizzaKey=my-key", "PolyHavenResolution=4k", "AutoScale=False" })
+            Assert.Contains(saved, Settings);
+
+        var downloaded = Directory.CreateDirectory(Path.Combine(AssetLibraryPlugIn.CacheRoot, "Internal", "some-model")).FullName;
+        var cancel = host.Run("Click ⚙", "Screen", "Fill 1 other", "Select 1 1k", "Click Cancel",
+            "Toolbar \"Asset Library\" right", "Click Clear", "No");
+        Assert.True(Directory.Exists(downloaded));
+        cancel += host.Run("AssetLibrarySettings", "Click Clear", "Yes", "Key Escape");
+        Assert.False(Directory.Exists(downloaded));
+        Assert.Contains("password box ••••••••", cancel);            // the saved token, shown again
+        Assert.Contains("drop-down: 1k, 2k, [4k], 8k, 16k", cancel);
+        Assert.Contains("SketchfabToken=my-token", Settings);
+        Assert.Contains("PolyHavenResolution=4k", Settings);
+        Assert.Contains("Delete all downloaded assets? Blocks already in your models stay.", cancel);
+        Assert.Contains("AssetLibrarySettings: Cancel", cancel);
+        host.Run("AssetLibrarySettings", "Fill 1", "Fill 2", "Select 1 2k", "Click \"Fix the size of Sketchfab / Poly Pizza models that are far off (e.g. a 40 m chair)\"", "Key Enter");
+    }
+
+    [Fact]
+    public void Dark_colors_repaint_the_panel_and_swap_its_icon()
+    {
+        var png = Path.Combine(host.Home, "dark.png");
+        var run = host.Run("AssetLibrary", "AssetLibrarySettings", "Select 2 Dark", "Click OK", "Wait 1.2", $"Screen {png}",
+            "AssetLibrarySettings", "Select 2 Auto", "Click OK", "Wait 1.2");
+        using (var bmp = new Bitmap(png)) Assert.True(bmp.GetPixel(2, 2).R < 60);
+        Assert.Equal(2, run.Split("Panel \"Asset Library\" icon changed.").Length - 1);   // to dark and back
+    }
+
+    [Fact]
+    public void Drag_places_on_the_picked_point_stacks_on_a_block_and_cancels()
+    {
+        host.Run("AssetLibrary", "Select 1 All sources", "Select 1 Internal", "Wait 0.3", "Click People", "Wait 0.5");
+        var first = host.Run("Drag \"Woman Standing\" Top 100 400", "Wait 0.5", "List");
+        Assert.Contains("dragging over Top: text \"Woman Standing\" at (100,378)", first);
+        Assert.Contains("added block \"Woman Standing (Internal)\"", first);
+        // Client (100,400) of Top is world (-2900,-1600): the block's bottom centre.
+        Assert.Matches(@"block instance of ""Woman Standing \(Internal\)"" \(selected\): -3\d\d\d[.\d]*,-1\d\d\d[.\d]*,0 to ", first);
+
+        var second = host.Run("Drag \"Woman Standing\" Top 100 400", "Wait 0.5", "List");
+        Assert.Matches(@"block instance of ""Woman Standing \(Internal\)"" \(selected\): \S+,\S+,16\d\d[.\d]* to ", second);
+
+        var cancelled = host.Run("Drag \"Cyclist\" - 0 0", "Drag \"Cyclist\" Top 300 300 escape", "Wait 0.3", "List", "Screen");
+        Assert.DoesNotContain("Cyclist (Internal)", cancelled);
+        Assert.Contains("view Top: nothing drawn by plug-ins", cancelled);
     }
 }
