@@ -103,7 +103,12 @@ namespace Rhino.UI
 
     public static class Dialogs
     {
-        public static void ShowMessage(string message, string title) => Host.Out.WriteLine($"[{title}] {message}");
+        /// <summary>Prints the message; once it is dismissed the views it covered are repainted.</summary>
+        public static void ShowMessage(string message, string title)
+        {
+            Host.Out.WriteLine($"[{title}] {message}");
+            RhinoDoc.ActiveDoc?.Views.Redraw();
+        }
     }
 
     public static class DrawingUtilities

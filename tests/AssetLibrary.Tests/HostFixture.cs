@@ -16,7 +16,7 @@ public sealed class HostFixture
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("RHINO_STANDIN_HOME", Path.Combine(Home, "host"));
-        Environment.SetEnvironmentVariable("ASSET_LIBRARY_SERVICES", "http://127.0.0.1:9");   // services stopped
+        Environment.SetEnvironmentVariable("ASSET_LIBRARY_SERVICES", Services.Base);
         Host.Out = TextWriter.Synchronized(_output);
         _ = new Eto.Forms.Application(new HeadlessPlatform());
         Host.LoadPlugIn(typeof(AssetLibraryPlugIn).Assembly);

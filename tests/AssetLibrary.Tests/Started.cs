@@ -8,6 +8,8 @@ public sealed class Started
     public static readonly string Root = FindRoot();
     public readonly string Home = Directory.CreateTempSubdirectory("assetlib-run-").FullName;
     public string HostHome => Path.Combine(Home, "host");
+    /// <summary>Where the example and the web services stand-in were built, beside these tests.</summary>
+    public static string Built(string project, string dll) => Path.Combine(Root, project, "bin", Configuration, "net10.0", dll);
     public static string Rui => Path.Combine(Root, "example", "bin", Configuration, "net10.0", "AssetLibrary.rui");
     static string Configuration => new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/')).Parent!.Name;
 
@@ -23,7 +25,7 @@ public sealed class Started
 
     public string Run(Dictionary<string, string?> env, params string[] lines)
     {
-        var psi = new ProcessStartInfo("dotnet", Path.Combine(Root, "example", "bin", Configuration, "net10.0", "Example.dll"))
+        var psi = new ProcessStartInfo("dotnet", Built("example", "Example.dll"))
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
@@ -40,5 +42,26 @@ public sealed class Started
         p.StandardInput.Close();
         Assert.True(p.WaitForExit(120_000), "the program did not exit");
         return stdout.Result + stderr.Result;
+    }
+}
+
+/// <summary>The web services stand-in, started once for the whole test run on a free loopback port.</summary>
+public static class Services
+{
+    public const string PizzaKey = "test-pizza-key", SketchfabToken = "test-sketchfab-token";
+    public static readonly string Base = Start();
+
+    static string Start()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var server = Process.Start(new ProcessStartInfo("dotnet",
+            $"{Started.Built("stubs/WebServices", "WebServices.dll")} --port {port} --pizza-key {PizzaKey} --sketchfab-token {SketchfabToken}")
+            { RedirectStandardOutput = true })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+        server.StandardOutput.ReadLine();   // listening
+        return $"http://127.0.0.1:{port}";
     }
 }
