@@ -105,12 +105,19 @@ public static partial class Host
         return Drawing.Texts(g);
     }
 
+    /// <summary>The tile showing the text, looked for as a user would: until it shows up, at most 5 s.</summary>
     static (Drawable Drawable, PointF At)? FindTile(string text)
     {
-        foreach (var (d, t, x, y) in Paint())
-            if (string.Equals(t, text, StringComparison.OrdinalIgnoreCase) || t.EndsWith('…') && text.StartsWith(t[..^1], StringComparison.OrdinalIgnoreCase))
-                return (d, new PointF(x + 5, y - 12));   // just above the name: on the tile
-        return null;
+        var until = DateTime.Now.AddSeconds(5);
+        while (true)
+        {
+            foreach (var (d, t, x, y) in Paint())
+                if (string.Equals(t, text, StringComparison.OrdinalIgnoreCase) || t.EndsWith('…') && text.StartsWith(t[..^1], StringComparison.OrdinalIgnoreCase))
+                    return (d, new PointF(x + 5, y - 12));   // just above the name: on the tile
+            if (DateTime.Now > until) return null;
+            Pump();
+            Thread.Sleep(20);
+        }
     }
 
     static void Mouse(Drawable d, string what, MouseButtons buttons, PointF at)

@@ -72,16 +72,16 @@ public class HostJobsTests(HostFixture host)
         var doc = RhinoDoc.ActiveDoc;
         var top = doc.Views.GetStandardRhinoViews().Single(v => v.ActiveViewport.Name == "Top").ActiveViewport;
         // Client (390, 240) is the middle of the Top view, over the world origin; 10 mm a pixel.
-        Assert.True(DropTarget.Build(doc).Pick(top, 490, 240, out var p, out var onSurface));
+        Assert.True(DropTarget.Build(doc).Pick(top, 20, 460, out var p, out var onSurface));
         Assert.False(onSurface);
-        Assert.Equal(new Point3d(1000, 0, 0), p);
+        Assert.Equal(new Point3d(-3700, -2200, 0), p);
 
         var asset = Figurine("Child Standing");
-        DragSession.Enqueue(doc, asset, new Point3d(5000, 0, 0));
+        DragSession.Enqueue(doc, asset, new Point3d(3000, -2000, 0));
         HostFixture.PumpUntil(() => DragSession.PendingCount == 0);
         var box = doc.Objects.OfType<InstanceObject>().Single(o => o.InstanceDefinition.Name == "Child Standing (Internal)").Geometry.GetBoundingBox(true);
         // Straight down onto the child's head.
-        Assert.True(DropTarget.Build(doc).Pick(top, 390 + 500, 240, out p, out onSurface));
+        Assert.True(DropTarget.Build(doc).Pick(top, 690, 440, out p, out onSurface));
         Assert.True(onSurface);
         Assert.InRange(p.Z, box.Max.Z - 60, box.Max.Z + 0.01);
     }
