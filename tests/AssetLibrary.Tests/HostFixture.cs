@@ -33,6 +33,17 @@ public sealed class HostFixture
         return _output.ToString()[from..];
     }
 
+    /// <summary>Types the lines, then keeps looking at the screen until the output shows the text
+    /// (at most 20 s), as a user waits for a search or a download; returns all that was printed.</summary>
+    public string Until(string shown, params string[] lines)
+    {
+        var output = Run(lines);
+        var until = DateTime.Now.AddSeconds(20);
+        while (!output.Contains(shown) && DateTime.Now < until) output += Run("Wait 0.2", "Screen");
+        Assert.Contains(shown, output);
+        return output;
+    }
+
     /// <summary>Runs the idle loop until the condition holds (at most 20 s).</summary>
     public static void PumpUntil(Func<bool> done)
     {

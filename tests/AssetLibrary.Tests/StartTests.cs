@@ -28,10 +28,10 @@ public class StartTests
     public void Next_start_remembers_the_source_redocks_the_panel_and_answers_downloads_from_disk()
     {
         var run = new Started();
-        var first = run.Run("AssetLibrary", "Select 1 Internal", "Wait 0.5", "Click People", "Wait 0.5", "Drag \"Family\" Top 200 200", "Wait 0.5");
+        var first = run.Run("AssetLibrary", "Select 1 Internal", "Click People", "Drag \"Family\" Top 200 200", "until added block");
         Assert.Contains("added block \"Family (Internal)\"", first);
 
-        var second = run.Run("AssetLibrary", "Wait 0.5", "Screen", "Click People", "Wait 0.5", "RightClick Family", "Click \"Show downloaded files\"", "Wait 0.3");
+        var second = run.Run("AssetLibrary", "Screen", "Click People", "RightClick Family", "Click \"Show downloaded files\"", "until [explorer.exe]");
         Assert.Contains("Panel \"Asset Library\" floating, 260 px wide.", second);
         Assert.Contains("Panel \"Asset Library\" docked beside Properties and Layers.", second);
         Assert.Contains("drop-down: All sources, [Internal]", second);

@@ -20,7 +20,9 @@ public sealed class Started
         return d.FullName;
     }
 
-    /// <summary>One start of the program: the lines typed, then Exit; returns all it printed.</summary>
+    /// <summary>One start of the program: each line typed at the next prompt, then Exit; returns all
+    /// it printed. A line "until TEXT" keeps looking at the screen (Wait 0.2, Screen) until the output
+    /// shows TEXT, at most 20 s, as a user waits for a search or a download.</summary>
     public string Run(params string[] lines) => Run(new Dictionary<string, string?>(), lines);
 
     public string Run(Dictionary<string, string?> env, params string[] lines)
@@ -37,11 +39,31 @@ public sealed class Started
         foreach (var (k, v) in env) psi.Environment[k] = v;
         using var p = Process.Start(psi)!;
         var stderr = p.StandardError.ReadToEndAsync();
-        var stdout = p.StandardOutput.ReadToEndAsync();
-        foreach (var line in lines.Append("Exit")) p.StandardInput.WriteLine(line);
+        var output = new System.Text.StringBuilder();
+        var reader = Task.Run(() => { int c; while ((c = p.StandardOutput.Read()) >= 0) lock (output) output.Append((char)c); });
+        string Since(int from) { lock (output) return output.ToString(from, output.Length - from); }
+        int Type(string line)
+        {
+            int from; lock (output) from = output.Length;
+            p.StandardInput.WriteLine(line);
+            var deadline = DateTime.Now.AddSeconds(60);
+            while (!System.Text.RegularExpressions.Regex.IsMatch(Since(from), @"(Command|Answer \([^)]*\)): $") && DateTime.Now < deadline && !p.HasExited)
+                Thread.Sleep(10);
+            return from;
+        }
+        int start = Type("");
+        foreach (var line in lines)
+            if (line.StartsWith("until "))
+            {
+                var deadline = DateTime.Now.AddSeconds(20);
+                while (!Since(start).Contains(line[6..]) && DateTime.Now < deadline) { Type("Wait 0.2"); Type("Screen"); }
+            }
+            else Type(line);
+        p.StandardInput.WriteLine("Exit");
         p.StandardInput.Close();
         Assert.True(p.WaitForExit(120_000), "the program did not exit");
-        return stdout.Result + stderr.Result;
+        reader.Wait();
+        return Since(0) + stderr.Result;
     }
 }
 
