@@ -79,7 +79,7 @@ namespace Rhino
 namespace Rhino.PlugIns
 {
     public enum PlugInLoadTime { Disabled, AtStartup, WhenNeeded }
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum LoadReturnCode { Success, ErrorNoDialog }
 
     public abstract class PlugIn
     {
@@ -116,11 +116,11 @@ namespace Rhino.PlugIns
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure, UnknownCommand }
+    public enum Result { Success, Cancel, Failure }
     public enum RunMode { Interactive, Scripted }
 
     [Flags]
-    public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, Transparent = 4, DoNotRepeat = 8, NotUndoable = 16 }
+    public enum Style { None = 0, Hidden = 1 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class CommandStyleAttribute(Style styles) : Attribute
@@ -155,7 +155,7 @@ namespace Rhino.Runtime
 
 namespace Rhino.ApplicationSettings
 {
-    public enum PaintColor { NormalStart, NormalEnd, PanelBackground, TextEnabled, TextDisabled }
+    public enum PaintColor { PanelBackground, TextEnabled }
 
     public static class AppearanceSettings
     {
@@ -165,7 +165,6 @@ namespace Rhino.ApplicationSettings
             return whichColor switch
             {
                 PaintColor.TextEnabled => dark ? System.Drawing.Color.FromArgb(230, 230, 230) : System.Drawing.Color.FromArgb(20, 20, 20),
-                PaintColor.TextDisabled => System.Drawing.Color.Gray,
                 _ => dark ? System.Drawing.Color.FromArgb(50, 50, 52) : System.Drawing.Color.FromArgb(240, 240, 240),
             };
         }

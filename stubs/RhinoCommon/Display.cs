@@ -6,7 +6,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display;
 
-public enum PointStyle { Simple, ControlPoint, ActivePoint, RoundActivePoint }
+public enum PointStyle { Simple, RoundActivePoint }
 
 public class DisplayConduit
 {

@@ -8,18 +8,14 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8, Feet = 9 }
+    public enum UnitSystem { None = 0, Millimeters = 2, Meters = 4 }
 
     public static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321e+308;
         public static bool IsValidDouble(double x) => x != UnsetValue && double.IsFinite(x);
 
-        static double Meters(UnitSystem u) => u switch
-        {
-            UnitSystem.Millimeters => 0.001, UnitSystem.Centimeters => 0.01, UnitSystem.Meters => 1,
-            UnitSystem.Inches => 0.0254, UnitSystem.Feet => 0.3048, _ => 1,
-        };
+        static double Meters(UnitSystem u) => u == UnitSystem.Millimeters ? 0.001 : 1;
 
         /// <summary>Factor that turns a length in `from` units into `to` units.</summary>
         public static double UnitScale(UnitSystem from, UnitSystem to) => Meters(from) / Meters(to);
@@ -78,12 +74,12 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType : uint
     {
-        None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100,
+        None = 0, Surface = 8, Brep = 0x10, Mesh = 0x20,
         InstanceReference = 0x1000, Extrusion = 0x40000000, SubD = 0x40000,
     }
 
-    public enum MeshType { Default, Render, Analysis, Preview, Any }
-    public enum ObjectMaterialSource { MaterialFromLayer, MaterialFromObject, MaterialFromParent }
+    public enum MeshType { Default, Render }
+    public enum ObjectMaterialSource { MaterialFromLayer, MaterialFromObject }
 
     public class ObjectAttributes
     {
@@ -257,7 +253,6 @@ namespace Rhino.DocObjects.Tables
         readonly List<InstanceDefinition> _defs = new();
 
         public InstanceDefinition this[int index] => index >= 0 && index < _defs.Count ? _defs[index] : null;
-        public int Count => _defs.Count;
 
         public InstanceDefinition Find(string name) =>
             _defs.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));

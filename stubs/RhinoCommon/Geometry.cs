@@ -35,7 +35,6 @@ public record struct Vector3d(double X, double Y, double Z)
         new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
     public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
     public static Vector3d operator *(Vector3d a, double f) => new(a.X * f, a.Y * f, a.Z * f);
     public static Vector3d operator *(double f, Vector3d a) => a * f;
     public static Vector3d operator /(Vector3d a, double f) => new(a.X / f, a.Y / f, a.Z / f);
@@ -114,11 +113,6 @@ public struct Transform
                            (m[1, 0] * p.X + m[1, 1] * p.Y + m[1, 2] * p.Z + m[1, 3]) / w,
                            (m[2, 0] * p.X + m[2, 1] * p.Y + m[2, 2] * p.Z + m[2, 3]) / w);
     }
-
-    public static Vector3d operator *(Transform m, Vector3d v) =>
-        new(m[0, 0] * v.X + m[0, 1] * v.Y + m[0, 2] * v.Z,
-            m[1, 0] * v.X + m[1, 1] * v.Y + m[1, 2] * v.Z,
-            m[2, 0] * v.X + m[2, 1] * v.Y + m[2, 2] * v.Z);
 }
 
 public struct BoundingBox

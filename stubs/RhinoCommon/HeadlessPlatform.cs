@@ -18,7 +18,6 @@ public class HeadlessPlatform : Platform
     static int _uiThread;
 
     public override string ID => "Headless";
-    public override bool IsDesktop => true;
 
     public HeadlessPlatform()
     {

@@ -5,7 +5,7 @@ using Rhino.Runtime;
 
 namespace Rhino.UI
 {
-    public enum ShowPanelReason { Show, ShowOnDeactivate, Hide, HideOnDeactivate }
+    public enum ShowPanelReason { Show, Hide }
 
     public interface IPanel
     {

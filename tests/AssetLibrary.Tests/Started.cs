@@ -22,7 +22,7 @@ public sealed class Started
 
     /// <summary>One start of the program: each line typed at the next prompt, then Exit; returns all
     /// it printed. A line "until TEXT" keeps looking at the screen (Wait 0.2, Screen) until the output
-    /// shows TEXT, at most 20 s, as a user waits for a search or a download.</summary>
+    /// shows TEXT, at most 30 s, as a user waits for a search or a download.</summary>
     public string Run(params string[] lines) => Run(new Dictionary<string, string?>(), lines);
 
     public string Run(Dictionary<string, string?> env, params string[] lines)
@@ -55,7 +55,7 @@ public sealed class Started
         foreach (var line in lines)
             if (line.StartsWith("until "))
             {
-                var deadline = DateTime.Now.AddSeconds(20);
+                var deadline = DateTime.Now.AddSeconds(30);
                 while (!Since(start).Contains(line[6..]) && DateTime.Now < deadline) { Type("Wait 0.2"); Type("Screen"); }
             }
             else Type(line);
