@@ -102,7 +102,8 @@ public static partial class Host
         var read = Task.Run(() => _in?.ReadLine());
         while (!read.Wait(10)) Pump();
         var line = read.Result;
-        Out.WriteLine(line != null && (_in != Console.In || Console.IsInputRedirected) ? line : "");
+        if (line == null) Out.WriteLine();
+        else if (_in != Console.In || Console.IsInputRedirected) Out.WriteLine(line);
         return line;
     }
 
