@@ -71,6 +71,16 @@ public class ServicesJobsTests(HostFixture host)
     }
 
     [Fact]
+    public void Poly_Haven_takes_the_smallest_tier_when_none_is_at_or_below_the_setting()
+    {
+        host.Run("AssetLibrary", "AssetLibrarySettings", "Select 1 1k", "Click OK");
+        Source("Poly Haven", "Type suitcase", "Key Enter");
+        host.Until("added block \"Old Suitcase (Poly Haven)\"", "Drag \"Old Suitcase\" Top 700 400");
+        host.Run("AssetLibrarySettings", "Select 1 2k", "Click OK");
+        Assert.Equal(Path.Combine("2k", "old_suitcase_2k.gltf"), File.ReadAllText(Path.Combine(AssetLibraryPlugIn.CacheRoot, "Poly Haven", "old_suitcase", ".done")));
+    }
+
+    [Fact]
     public void Poly_Pizza_asks_for_a_key_checks_it_pages_and_fixes_a_giant_chair()
     {
         Keys("", "");
