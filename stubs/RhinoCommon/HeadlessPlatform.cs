@@ -79,7 +79,7 @@ public class HeadlessPlatform : Platform
             case ("Eto.Forms.UITimer+IHandler", "Start"):
                 h.Values["Started"] = true;
                 h.Values["Due"] = DateTime.Now.AddSeconds(h.Get<double>("Interval"));
-                lock (_timers) if (!_timers.Contains(h)) _timers.Add(h);
+                if (!_timers.Contains(h)) _timers.Add(h);
                 return true;
             case ("Eto.Forms.UITimer+IHandler", "Stop"):
                 h.Values["Started"] = false;

@@ -29,7 +29,6 @@ public static partial class Host
     {
         if (root == null) return new();
         while ((root as Container)?.Children.OfType<DynamicLayout>().FirstOrDefault(d => !d.IsCreated) is { } layout) layout.Create();
-        if (root is DynamicLayout { IsCreated: false } self) self.Create();
         return new[] { root }.Concat((root as Container)?.Children ?? Enumerable.Empty<Control>()).Where(c => c.Visible).ToList();
     }
 
@@ -105,7 +104,8 @@ public static partial class Host
         return Drawing.Texts(g);
     }
 
-    /// <summary>The tile showing the text, looked for as a user would: until it shows up, at most 5 s.</summary>
+    /// <summary>The tile showing the text, looked for as a user would: until it shows up, at most 5 s;
+    /// says so when it does not.</summary>
     static (Drawable Drawable, PointF At)? FindTile(string text)
     {
         var until = DateTime.Now.AddSeconds(5);
@@ -114,7 +114,7 @@ public static partial class Host
             foreach (var (d, t, x, y) in Paint())
                 if (string.Equals(t, text, StringComparison.OrdinalIgnoreCase) || t.EndsWith('…') && text.StartsWith(t[..^1], StringComparison.OrdinalIgnoreCase))
                     return (d, new PointF(x + 5, y - 12));   // just above the name: on the tile
-            if (DateTime.Now > until) return null;
+            if (DateTime.Now > until) { Fail($"Nothing named \"{text}\" on the screen."); return null; }
             Pump();
             Thread.Sleep(20);
         }
@@ -181,12 +181,12 @@ public static partial class Host
                         Callback<CheckBox.ICallback>(cb).OnCheckedChanged(cb, EventArgs.Empty);
                         return true;
                 }
-                if (FindTile(text) is not { } tile) return Fail($"Nothing named \"{text}\" on the screen.");
+                if (FindTile(text) is not { } tile) return false;
                 Mouse(tile.Drawable, "down", MouseButtons.Primary, tile.At);
                 Mouse(tile.Drawable, "up", MouseButtons.Primary, tile.At);
                 return true;
             case "rightclick":
-                if (FindTile(text) is not { } r) return Fail($"Nothing named \"{text}\" on the screen.");
+                if (FindTile(text) is not { } r) return false;
                 Mouse(r.Drawable, "down", MouseButtons.Alternate, r.At);
                 Mouse(r.Drawable, "up", MouseButtons.Alternate, r.At);
                 return true;
@@ -196,7 +196,7 @@ public static partial class Host
                     Out.WriteLine($"Tooltip: {control.ToolTip}");
                     return true;
                 }
-                if (FindTile(text) is not { } h) return Fail($"Nothing named \"{text}\" on the screen.");
+                if (FindTile(text) is not { } h) return false;
                 Mouse(h.Drawable, "move", MouseButtons.None, h.At);
                 Out.WriteLine($"Tooltip: {h.Drawable.ToolTip}");
                 return true;
@@ -248,7 +248,7 @@ public static partial class Host
     {
         if (args.Length < 4 || !int.TryParse(args[2], out var x) || !int.TryParse(args[3], out var y))
             return Fail("Drag TEXT VIEW X Y [escape]");
-        if (FindTile(args[0]) is not { } tile) return Fail($"Nothing named \"{args[0]}\" on the screen.");
+        if (FindTile(args[0]) is not { } tile) return false;
         var view = RhinoDoc.ActiveDoc.Views.Find(args[1]);
         if (view == null && args[1] != "-") return Fail($"No view named \"{args[1]}\".");
         var to = view == null ? new System.Drawing.Point(1750, 40) : new System.Drawing.Point(view.ActiveViewport.Screen.Left + x, view.ActiveViewport.Screen.Top + y);

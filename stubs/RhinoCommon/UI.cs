@@ -70,7 +70,6 @@ namespace Rhino.UI
         {
             if (dockBarId != MainDockBar || Find(panelId) is not { } r) return Guid.Empty;
             if (r.DockBar == dockBarId) return dockBarId;
-            Host.DockBar.Content = null;
             Show(r, Host.DockBar, dockBarId);
             Host.Out.WriteLine($"Panel \"{r.Caption}\" docked beside Properties and Layers.");
             return dockBarId;
