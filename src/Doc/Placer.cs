@@ -16,7 +16,7 @@ internal static class Placer
     public static InstanceDefinition? FindDefinition(RhinoDoc doc, Sources.Asset asset)
     {
         static bool HasKey(InstanceDefinition d, string line)
-            => (d.Description ?? "").Contains(line);
+            => (d.Description ?? "").Split('\n', '\r').Contains(line);
         var keyLine = KeyLine(asset);
         return doc.InstanceDefinitions.FirstOrDefault(d =>
                    d is { IsDeleted: false } && HasKey(d, keyLine));

@@ -50,6 +50,7 @@ public class HostJobsTests(HostFixture host)
         Assert.Equal("man-standing.3dm", File.ReadAllText(Path.Combine(dir, ".done")));
         var def = Assert.Single(doc.InstanceDefinitions, d => d.Name == "Man Standing (Internal)");
         Assert.Contains("Asset Library key: Internal:man-standing-v2", def.Description);
+        Assert.Null(Placer.FindDefinition(doc, new Asset { Source = asset.Source, Id = "man-standing" }));  // a key's prefix is another key
         var inst = doc.Objects.OfType<InstanceObject>().Single(o => o.InstanceDefinition == def);
         Assert.True(inst.IsSelected);
         var box = inst.Geometry.GetBoundingBox(true);
