@@ -11,7 +11,7 @@ public static class Categories
     /// <summary>
     /// Classify tries categories in this order, not in the order of All. Earlier ones win on
     /// overlapping keywords, such as "lamp" before "Furniture" or "kitchen" before "Other"'s
-    /// "office".
+    /// "office"; only a phrase keyword beats them.
     /// </summary>
     private static readonly string[] RuleOrder =
     [
@@ -147,10 +147,13 @@ public static class Categories
             if (string.IsNullOrWhiteSpace(t)) continue;
             string n = Normalize(t);
             string[] tokens = n.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            foreach (var c in cats)
-                foreach (var s in c!.Subs)
-                    if (s.Keywords.Any(k => Matches(k, n, tokens)))
-                        return (c.Name, s.Name);
+            // Phrase keywords are tried before single words, so "office chair" is not taken by
+            // Seating's "chair" or "bus stop" by Vehicles' "bus$".
+            foreach (bool phrases in new[] { true, false })
+                foreach (var c in cats)
+                    foreach (var s in c!.Subs)
+                        if (s.Keywords.Any(k => k.Contains(' ') == phrases && Matches(k, n, tokens)))
+                            return (c.Name, s.Name);
         }
         return (Other, "Misc");
     }
