@@ -59,8 +59,15 @@ internal static class Icons
         Limb(15.7f, 8.4f, 16.8f, 14.3f, 1.9f);
         Limb(10.3f, 14.2f, 10.1f, 21.6f, 2.3f);
         Limb(13.7f, 14.2f, 13.9f, 21.6f, 2.3f);
-        // The icon is made from an HICON created from the bitmap, which is disposed when this
-        // method returns.
-        return Icon.FromHandle(bmp.GetHicon());
+        // Icon.FromHandle does not own the HICON made from the bitmap, so the icon returned is a
+        // copy that owns its own handle, and that HICON is destroyed here.
+        var hicon = bmp.GetHicon();
+        using var icon = Icon.FromHandle(hicon);
+        var owned = (Icon)icon.Clone();
+        DestroyIcon(hicon);
+        return owned;
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint hIcon);
 }

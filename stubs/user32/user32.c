@@ -1,6 +1,7 @@
-/* Stand-in for the Windows user32 calls of src/Doc/Native.cs, built into a shared object named
-   user32.dll beside each program that loads the plug-in. It holds the cursor, the key and button
-   states and the window rectangles; the stand-in host sets them through the StandIn* functions. */
+/* Stand-in for the Windows user32 calls of src/Doc/Native.cs and src/UI/Icons.cs, built into a
+   shared object named user32.dll beside each program that loads the plug-in. It holds the cursor,
+   the key and button states and the window rectangles; the stand-in host sets them through the
+   StandIn* functions. */
 #include <stdint.h>
 
 typedef struct { int32_t x, y; } POINT;
@@ -76,3 +77,6 @@ int32_t GetWindowRect(intptr_t hwnd, RECT *r)
 
 /* High bit set while the key is down. */
 int16_t GetAsyncKeyState(int32_t vk) { return keys[vk & 0xFF] ? (int16_t)0x8000 : 0; }
+
+/* Here an HICON comes from libgdiplus, not from user32: there is nothing of ours to destroy. */
+int32_t DestroyIcon(intptr_t hicon) { return 1; }
