@@ -77,6 +77,7 @@ void Serve(HttpListenerContext context)
         var e = catalog.PolyHaven.FirstOrDefault(x => x.Id == m.Groups[1].Value);
         if (e == null) return NotFound();
         var tiers = new JsonObject();
+        var textureSize = Models.Thumbnail(e, 64).Length;
         foreach (var res in e.Tiers)
         {
             string Dl(string file) => Self("dl.polyhaven.org", $"file/ph-assets/Models/gltf/{res}/{e.Id}/{file}");
@@ -89,7 +90,7 @@ void Serve(HttpListenerContext context)
                     ["include"] = new JsonObject
                     {
                         [$"{e.Id}_{res}.bin"] = new JsonObject { ["url"] = Dl($"{e.Id}_{res}.bin"), ["size"] = bin.Length },
-                        [$"textures/{e.Id}_diff_{res}.png"] = new JsonObject { ["url"] = Dl($"textures/{e.Id}_diff_{res}.png"), ["size"] = Models.Thumbnail(e, 64).Length },
+                        [$"textures/{e.Id}_diff_{res}.png"] = new JsonObject { ["url"] = Dl($"textures/{e.Id}_diff_{res}.png"), ["size"] = textureSize },
                     },
                 },
             };
